@@ -154,18 +154,18 @@ public sealed class C2paReportParser
 
                     events.Add(new C2paTimelineEntry(
                         Sequence: 0,
-                        Order: order,
-                        ActionIndex: manifestActionIndex++,
+                        ManifestOrder: order,
+                        ActionOrder: manifestActionIndex++,
                         Kind: C2paTimelineEntryKind.Action,
                         ManifestLabel: manifestInfo.Label,
                         ManifestTitle: actionSource,
-                        Title: actionCode,
-                        Summary: DescribeAction(actionCode, digitalSourceType),
-                        Timestamp: actionTime,
-                        TimeNotice: actionTime is null ? AppText.Get("Parser.ActionTimeMissing") : AppText.Get("Parser.ActionTimeRecorded"),
-                        ClaimGenerator: actionSoftware,
-                        SourceType: DescribeDigitalSourceType(digitalSourceType),
-                        Signer: null,
+                        ActionCode: actionCode,
+                        DisplayAction: DescribeAction(actionCode, digitalSourceType),
+                        When: actionTime,
+                        TimeMeaning: actionTime is null ? AppText.Get("Parser.ActionTimeMissing") : AppText.Get("Parser.ActionTimeRecorded"),
+                        SoftwareAgent: actionSoftware,
+                        DigitalSourceType: DescribeDigitalSourceType(digitalSourceType),
+                        SignedBy: null,
                         RawJson: FormatJson(actionElement)));
                 }
             }

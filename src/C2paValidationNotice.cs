@@ -1,0 +1,3 @@
+namespace C2paHistory.Core;
+
+public sealed record C2paValidationNotice(string Code, string Explanation, string Source);

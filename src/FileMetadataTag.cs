@@ -1,0 +1,3 @@
+namespace C2paHistory.Core;
+
+public sealed record FileMetadataTag(string Group, string Name, string Value);
