@@ -1,5 +1,4 @@
 using System.Text.Json;
-using C2paHistory.Core;
 
 namespace C2paHistory.Core.Tests;
 
