@@ -213,9 +213,7 @@ public sealed class C2paReportParser
                 continue;
             }
 
-            var activeManifestObject = activeManifest;
-
-            var url = GetString(activeManifestObject, "url");
+            var url = GetString(activeManifest, "url");
             var parentLabel = ExtractManifestLabel(url);
             // Blank labels and labels already seen are dropped, so each parent is visited once per
             // manifest.
