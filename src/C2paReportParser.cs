@@ -150,7 +150,6 @@ public sealed class C2paReportParser
                     var actionTime = ParseDateTime(GetString(actionElement, "when") ?? GetString(actionElement, "dateTime"));
                     var actionSoftware = GetNamedValue(actionElement, "softwareAgent");
                     var digitalSourceType = GetString(actionElement, "digitalSourceType");
-                    var actionSource = manifestInfo.Title ?? label;
 
                     events.Add(new C2paTimelineEntry(
                         Sequence: 0,
@@ -158,7 +157,7 @@ public sealed class C2paReportParser
                         ActionOrder: manifestActionIndex++,
                         Kind: C2paTimelineEntryKind.Action,
                         ManifestLabel: manifestInfo.Label,
-                        ManifestTitle: actionSource,
+                        ManifestTitle: manifestInfo.Title ?? label,
                         ActionCode: actionCode,
                         DisplayAction: DescribeAction(actionCode, digitalSourceType),
                         When: actionTime,
